@@ -171,8 +171,8 @@ public class Worker : BackgroundService
             UpdateOutcome outcome;
             try
             {
-                // force: l'aggiornamento è stato richiesto esplicitamente da Admin.
-                outcome = await _updater.CheckAndUpdateAsync(force: true, tagOverride: null, stoppingToken);
+                // manual: l'aggiornamento è stato richiesto esplicitamente da Admin.
+                outcome = await _updater.CheckAndUpdateAsync(manual: true, ct: stoppingToken);
             }
             catch (Exception ex)
             {
@@ -268,7 +268,7 @@ public class Worker : BackgroundService
         {
             try
             {
-                var outcome = await _updater.CheckAndUpdateAsync(force: false, tagOverride: null, ct);
+                var outcome = await _updater.CheckAndUpdateAsync(manual: false, ct: ct);
                 if (outcome.Success)
                 {
                     _logger.LogInformation("Auto-update periodico: versione {New}", outcome.NewVersion);

@@ -179,7 +179,7 @@ internal static class PrinterDiscovery
                 var prefixLen = CountBits(maskU);
                 if (prefixLen < 24) continue;
 
-                for (uint host = 1; host < 254; host++)
+                for (uint host = 1; host < 255; host++)
                 {
                     var ipU = network | host;
                     if (ipU == addrU || ipU == broadcast) continue;

@@ -13,7 +13,8 @@ var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
 builder.Services.AddWindowsService(o => o.ServiceName = "Dorvovia PrintAgent");
 builder.Services.AddSerilog(log => log
     .WriteTo.Console()
-    .WriteTo.File(AgentDiagnostics.LogFilePath, rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14));
+    .WriteTo.File(AgentDiagnostics.LogFilePath, rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14,
+        shared: true));
 builder.Services.Configure<AgentOptions>(builder.Configuration.GetSection("Agent"));
 builder.Services.AddSingleton<PrintExecutor>();
 builder.Services.AddSingleton<AgentUpdater>();

@@ -1,0 +1,106 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+
+namespace Dorvovia.PrintAgent.Tests;
+
+/// <summary>Regole e percorsi d'errore che non richiedono il PrintHub.</summary>
+public class AgentRulesTests
+{
+    private static readonly IOptions<AgentOptions> Settings =
+        Options.Create(new AgentOptions { TcpTimeoutMs = 2000, HttpTimeoutMs = 5000 });
+
+    private static Task<JobOutcome> Execute(string format, string body, int port = 9, string configJson = "{}") =>
+        new PrintExecutor(Settings, NullLogger<PrintExecutor>.Instance)
+            .ExecuteAsync(new PrintJobMessage("job-1", "receipt", "test", "127.0.0.1", port, configJson, format, body),
+                CancellationToken.None);
+
+    [Fact]
+    public async Task UnknownFormatAndSpoolerOffWindowsFail()
+    {
+        Assert.Equal("Unsupported format: pdf", (await Execute("pdf", "")).ErrorMessage);
+        var spooler = await Execute("spooler-base64", "G0A=", configJson: "{\"queueName\":\"Cassa\"}");
+        Assert.False(spooler.Success);
+        Assert.Equal("Windows spooler richiede Windows (agent non-Windows).", spooler.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task EposXmlReplyWithHttpErrorFails()
+    {
+        var port = TestPorts.Free();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        var serve = Task.Run(async () =>
+        {
+            var ctx = await http.GetContextAsync();
+            Assert.Equal("/cgi-bin/fpmate.cgi", ctx.Request.Url!.AbsolutePath);
+            ctx.Response.StatusCode = 500;
+            await ctx.Response.OutputStream.WriteAsync("stampante occupata"u8.ToArray());
+            ctx.Response.Close();
+        });
+
+        var outcome = await Execute("epos-xml", "<printerFiscalReceipt/>", port);
+        await serve;
+        Assert.False(outcome.Success);
+        Assert.Equal("HTTP 500: stampante occupata", outcome.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task EscPosToClosedPortFails()
+    {
+        var outcome = await Execute("escpos-base64", "G0A=", TestPorts.Free());
+        Assert.False(outcome.Success);
+        Assert.False(string.IsNullOrEmpty(outcome.ErrorMessage));
+    }
+
+    [Fact]
+    public async Task VerifyReportsHubDownAndEachPrinter()
+    {
+        var printer = new TcpListener(IPAddress.Loopback, 0);
+        printer.Start();
+        try
+        {
+            var open = $"127.0.0.1:{((IPEndPoint)printer.LocalEndpoint).Port}";
+            var closed = $"127.0.0.1:{TestPorts.Free()}";
+            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["Agent:VerifyPrinters:0"] = open,
+                ["Agent:VerifyPrinters:1"] = closed
+            }).Build();
+            var options = new AgentOptions
+            {
+                HubUrl = $"http://127.0.0.1:{TestPorts.Free()}/hubs/print", AgentToken = "t", TcpTimeoutMs = 2000
+            };
+
+            var result = await AgentDiagnostics.RunVerifyAsync(config, options, CancellationToken.None);
+
+            Assert.False(result.HubReachable);
+            Assert.NotNull(result.HubError);
+            Assert.Equal([open, closed], result.Printers.Select(p => p.Endpoint));
+            Assert.Equal([true, false], result.Printers.Select(p => p.Reachable));
+            Assert.NotNull(result.Printers[1].Error);
+            Assert.False(result.Ok);
+        }
+        finally
+        {
+            printer.Stop();
+        }
+    }
+
+    [Theory]
+    [InlineData(false, "AutoUpdate disabilitato (Agent:AutoUpdateEnabled=false).")]
+    [InlineData(true, "Auto-update solo su Windows.")]
+    public async Task UpdateIsRefusedWhenDisabledOrOffWindows(bool enabled, string error)
+    {
+        var updater = new AgentUpdater(Options.Create(
+            new AgentOptions { AutoUpdateEnabled = enabled, SelfUpdate = true }), NullLogger<AgentUpdater>.Instance);
+
+        var outcome = await updater.CheckAndUpdateAsync(manual: true);
+
+        Assert.False(outcome.Success);
+        Assert.Equal(error, outcome.Error);
+    }
+}

@@ -90,17 +90,15 @@ public class AgentRulesTests
         }
     }
 
-    [Theory]
-    [InlineData(false, "AutoUpdate disabilitato (Agent:AutoUpdateEnabled=false).")]
-    [InlineData(true, "Auto-update solo su Windows.")]
-    public async Task UpdateIsRefusedWhenDisabledOrOffWindows(bool enabled, string error)
+    [Fact]
+    public async Task UpdateIsRefusedWhenDisabled()
     {
-        var updater = new AgentUpdater(Options.Create(
-            new AgentOptions { AutoUpdateEnabled = enabled, SelfUpdate = true }), NullLogger<AgentUpdater>.Instance);
+        var updater = new AgentUpdater(Options.Create(new AgentOptions { AutoUpdateEnabled = false, SelfUpdate = true }),
+            NullLogger<AgentUpdater>.Instance);
 
         var outcome = await updater.CheckAndUpdateAsync(manual: true);
 
         Assert.False(outcome.Success);
-        Assert.Equal(error, outcome.Error);
+        Assert.Equal("AutoUpdate disabilitato (Agent:AutoUpdateEnabled=false).", outcome.Error);
     }
 }

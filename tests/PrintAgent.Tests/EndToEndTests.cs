@@ -114,6 +114,10 @@ public class EndToEndTests(HubFixture hub) : IClassFixture<HubFixture>
     }
 
     [Fact]
+    public void PeriodicUpdateIsSkippedUntilSelfUpdateIsConfirmed() =>
+        Assert.Contains("Auto-update disabilitato in config: salta il controllo periodico.", hub.Agent.Output);
+
+    [Fact]
     public void VerifyModePassesAgainstHub()
     {
         using var verify = new TestProcess("PrintAgent.dll",

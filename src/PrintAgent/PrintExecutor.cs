@@ -54,10 +54,14 @@ public class PrintExecutor
         client.SendTimeout = _opt.TcpTimeoutMs;
         client.ReceiveTimeout = _opt.TcpTimeoutMs;
 
-        await client.ConnectAsync(job.IpAddress, job.Port, ct);
+        // SendTimeout/ReceiveTimeout valgono solo per le chiamate sincrone: il timeout delle async è questo.
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        cts.CancelAfter(_opt.TcpTimeoutMs);
+
+        await client.ConnectAsync(job.IpAddress, job.Port, cts.Token);
         await using var stream = client.GetStream();
-        await stream.WriteAsync(bytes, ct);
-        await stream.FlushAsync(ct);
+        await stream.WriteAsync(bytes, cts.Token);
+        await stream.FlushAsync(cts.Token);
 
         _logger.LogInformation("ESC/POS sent {Bytes}B to {Ip}:{Port}", bytes.Length, job.IpAddress, job.Port);
         return new JobOutcome(true, null, null);
@@ -77,19 +81,19 @@ public class PrintExecutor
 
         var resp = await _http.SendAsync(req, cts.Token);
         var text = await resp.Content.ReadAsStringAsync(cts.Token);
-        if (!resp.IsSuccessStatusCode)
+        if (!resp.IsSuccessStatusCode || text.Contains("success=\"false\"", StringComparison.OrdinalIgnoreCase))
             return new JobOutcome(false, null, $"HTTP {(int)resp.StatusCode}: {text}");
 
         var receipt = ExtractTag(text, "fiscalReceiptNumber");
         return new JobOutcome(true, receipt, null);
     }
 
-    private static string? ExtractTag(string xml, string attr)
+    private static string? ExtractTag(string xml, string tag)
     {
-        var idx = xml.IndexOf(attr + "=\"", StringComparison.OrdinalIgnoreCase);
+        var idx = xml.IndexOf("<" + tag + ">", StringComparison.OrdinalIgnoreCase);
         if (idx < 0) return null;
-        idx += attr.Length + 2;
-        var end = xml.IndexOf('"', idx);
+        idx += tag.Length + 2;
+        var end = xml.IndexOf('<', idx);
         return end < 0 ? null : xml.Substring(idx, end - idx);
     }
 

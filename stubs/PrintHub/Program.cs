@@ -35,8 +35,8 @@ app.MapPost("/cgi-bin/fpmate.cgi", async (HttpRequest request, HubState state, I
     var number = Interlocked.Increment(ref receiptNumber);
     logger.LogInformation("fpmate.cgi: scontrino {Number} ({Length} caratteri)", number, xml.Length);
     state.Add("FiscalReceipt", new { number, xml });
-    return Results.Text($"<response success=\"true\" code=\"\" status=\"0\" fiscalReceiptNumber=\"{number}\" />",
-        "text/xml");
+    return Results.Text($"<response success=\"true\" code=\"\" status=\"0\"><addInfo>" +
+        $"<fiscalReceiptNumber>{number}</fiscalReceiptNumber></addInfo></response>", "text/xml");
 });
 
 app.Run();

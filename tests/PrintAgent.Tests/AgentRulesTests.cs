@@ -26,8 +26,10 @@ public class AgentRulesTests
         Assert.Equal("Windows spooler richiede Windows (agent non-Windows).", spooler.ErrorMessage);
     }
 
-    [Fact]
-    public async Task EposXmlReplyWithHttpErrorFails()
+    [Theory]
+    [InlineData(500, "stampante occupata")]
+    [InlineData(200, "<response success=\"false\" code=\"EPTR_REC_EMPTY\" status=\"2\"></response>")]
+    public async Task EposXmlPrinterErrorFails(int status, string reply)
     {
         var port = TestPorts.Free();
         using var http = new HttpListener();
@@ -37,23 +39,39 @@ public class AgentRulesTests
         {
             var ctx = await http.GetContextAsync();
             Assert.Equal("/cgi-bin/fpmate.cgi", ctx.Request.Url!.AbsolutePath);
-            ctx.Response.StatusCode = 500;
-            await ctx.Response.OutputStream.WriteAsync("stampante occupata"u8.ToArray());
+            ctx.Response.StatusCode = status;
+            await ctx.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(reply));
             ctx.Response.Close();
         });
 
         var outcome = await Execute("epos-xml", "<printerFiscalReceipt/>", port);
         await serve;
         Assert.False(outcome.Success);
-        Assert.Equal("HTTP 500: stampante occupata", outcome.ErrorMessage);
+        Assert.Equal($"HTTP {status}: {reply}", outcome.ErrorMessage);
     }
 
     [Fact]
-    public async Task EscPosToClosedPortFails()
+    public async Task EscPosToClosedOrStalledPrinterFails()
     {
         var outcome = await Execute("escpos-base64", "G0A=", TestPorts.Free());
         Assert.False(outcome.Success);
         Assert.False(string.IsNullOrEmpty(outcome.ErrorMessage));
+
+        // Stampante che accetta la connessione e poi smette di leggere: il job deve fallire entro TcpTimeoutMs.
+        var printer = new TcpListener(IPAddress.Loopback, 0);
+        printer.Server.ReceiveBufferSize = 4096;
+        printer.Start();
+        try
+        {
+            var job = Execute("escpos-base64", Convert.ToBase64String(new byte[8 * 1024 * 1024]),
+                ((IPEndPoint)printer.LocalEndpoint).Port);
+            Assert.Same(job, await Task.WhenAny(job, Task.Delay(15000)));
+            Assert.False((await job).Success);
+        }
+        finally
+        {
+            printer.Stop();
+        }
     }
 
     [Fact]

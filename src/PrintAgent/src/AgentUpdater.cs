@@ -11,7 +11,7 @@ namespace Dorvovia.PrintAgent;
 /// <summary>
 /// Auto-update silenzioso del PrintAgent: legge il manifest pubblico
 /// <c>/downloads/printagent-&lt;channel&gt;.json</c>, confronta la versione col build corrente,
-/// scarica il Setup, ne verifica lo SHA-256 (se presente nel manifest) e lo avvia in-place.
+/// scarica il Setup, ne verifica lo SHA-256 (obbligatorio nel manifest) e lo avvia in-place.
 /// </summary>
 public sealed class AgentUpdater
 {
@@ -67,6 +67,7 @@ public sealed class AgentUpdater
         var tmpDir = Path.Combine(Path.GetTempPath(), "dorvovia-printagent-update");
         Directory.CreateDirectory(tmpDir);
         var setupPath = Path.Combine(tmpDir, $"DorvoviaPrintAgent-Setup-{latest}.exe");
+        var tokenFile = Path.Combine(tmpDir, "agent-token.txt");
 
         try
         {
@@ -84,10 +85,11 @@ public sealed class AgentUpdater
             }
             else
             {
-                _logger.LogWarning("Manifest senza sha256: procedo comunque (canale {Channel}).", manifest.Channel ?? "?");
+                _logger.LogWarning("Manifest senza sha256: update annullato (canale {Channel}).", manifest.Channel ?? "?");
+                TryDelete(setupPath);
+                return new UpdateOutcome(false, manifest.Version, "Hash Setup assente nel manifest (sha256). Update annullato.");
             }
 
-            var tokenFile = Path.Combine(tmpDir, "agent-token.txt");
             await File.WriteAllTextAsync(tokenFile, _opt.AgentToken, ct);
 
             var args = $"/SILENT /TokenFile=\"{tokenFile}\" /HubUrl=\"{_opt.HubUrl}\"";
@@ -95,7 +97,7 @@ public sealed class AgentUpdater
             Process.Start(new ProcessStartInfo { FileName = setupPath, Arguments = args, UseShellExecute = true, Verb = "runas" });
             return new UpdateOutcome(true, manifest.Version, null);
         }
-        catch (Exception ex) { TryDelete(setupPath); _logger.LogError(ex, "Auto-update fallito"); return new UpdateOutcome(false, manifest.Version, $"Update fallito: {ex.Message}"); }
+        catch (Exception ex) { TryDelete(setupPath); TryDelete(tokenFile); _logger.LogError(ex, "Auto-update fallito"); return new UpdateOutcome(false, manifest.Version, $"Update fallito: {ex.Message}"); }
     }
 
     private async Task<UpdateManifest> FetchManifestAsync(string channel, CancellationToken ct)

@@ -44,7 +44,7 @@ public sealed class AgentUpdater
         if (current is null) return new UpdateOutcome(false, null, "Versione corrente non leggibile.");
 
         var channels = string.IsNullOrWhiteSpace(_opt.AutoUpdateChannel)
-            ? new[] { "stable" } : new[] { _opt.AutoUpdateChannel!, "stable" };
+            ? new[] { "stable" } : new[] { _opt.AutoUpdateChannel, "stable" };
         UpdateManifest? manifest = null;
         Exception? lastError = null;
         foreach (var channel in channels.Distinct(StringComparer.OrdinalIgnoreCase))
@@ -76,7 +76,7 @@ public sealed class AgentUpdater
             if (!string.IsNullOrWhiteSpace(manifest.Sha256))
             {
                 var actual = await ComputeSha256Async(setupPath, ct);
-                if (!string.Equals(actual, manifest.Sha256!.Trim(), StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(actual, manifest.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     TryDelete(setupPath);
                     return new UpdateOutcome(false, manifest.Version,

@@ -1,3 +1,3 @@
 namespace Dorvovia.PrintAgent;
 
-public record JobOutcome(bool Success, string FiscalDocNumber, string ErrorMessage);
+public record JobOutcome(bool Success, string? FiscalDocNumber, string? ErrorMessage);

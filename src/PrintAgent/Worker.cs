@@ -272,7 +272,7 @@ public class Worker : BackgroundService
                 if (outcome.Success)
                 {
                     _logger.LogInformation("Auto-update periodico: versione {New}", outcome.NewVersion);
-                    ReportUpdateAsync(outcome, ct);
+                    ReportUpdate(outcome, ct);
                     // Aggiornato: esce dal ciclo.
                     break;
                 }
@@ -296,7 +296,7 @@ public class Worker : BackgroundService
         }
     }
 
-    private void ReportUpdateAsync(UpdateOutcome outcome, CancellationToken ct)
+    private void ReportUpdate(UpdateOutcome outcome, CancellationToken ct)
     {
         var conn = _conn;
         if (conn is null || conn.State != HubConnectionState.Connected) return;

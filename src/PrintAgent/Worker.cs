@@ -329,6 +329,7 @@ public class Worker : BackgroundService
         }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "Report code Windows non inviato");        }
+            _logger.LogWarning(ex, "Report code Windows non inviato");
+        }
     }
 }
